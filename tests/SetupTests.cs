@@ -65,17 +65,19 @@ public sealed class SetupTests : IDisposable
         Assert.False(File.Exists(Exe + ".old"));
     }
 
-    [Fact]
-    public void InstalledUninstaller_RemovesEverythingAndThenItself()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // the setup itself with /uninstall, as the header allows
+    public void Uninstall_RemovesEverythingWithTheUninstallerAndItsFolder(bool byInstalledUninstaller)
     {
         Assert.Equal(0, Run(BuiltSetup, "/S"));
 
-        Assert.Equal(0, Run(Path.Combine(work, "TorveLia/Uninstall TorveLia.exe"), "/uninstall", "/S"));
+        Assert.Equal(0, Run(byInstalledUninstaller ? Path.Combine(work, "TorveLia/Uninstall TorveLia.exe") : BuiltSetup, "/uninstall", "/S"));
 
         Assert.False(File.Exists(Exe));
         Assert.False(File.Exists(Path.Combine(work, "TorveLia.lnk")));
         Assert.False(Directory.Exists(EntryKey));
-        // cmd.exe deletes the uninstaller and its folder about two seconds after it exits.
+        // The installed uninstaller leaves cmd.exe to delete it and its folder about two seconds after it exits.
         for (int i = 0; i < 50 && Directory.Exists(Path.GetDirectoryName(Exe)); i++) Thread.Sleep(200);
         Assert.False(Directory.Exists(Path.GetDirectoryName(Exe)));
     }

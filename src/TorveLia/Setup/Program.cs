@@ -219,6 +219,9 @@ internal static class Program
             Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping 127.0.0.1 -n 3 >nul & del /f /q \"{UninstallerPath}\" & rmdir \"{InstallDir}\"")
                 { CreateNoWindow = true, UseShellExecute = false });
         }
+        // Started as another copy (TorveLia-Setup.exe /uninstall): the uninstaller is not running, so
+        // it and the folder, if then empty, go now.
+        else { try { File.Delete(UninstallerPath); Directory.Delete(InstallDir); } catch { } }
         Log("Uninstalled");
         if (!silent) MessageBox.Show($"{AppName} was removed.", $"{AppName} setup", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
